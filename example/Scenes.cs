@@ -121,8 +121,8 @@ public static class Scenes
         Box("Wall", null, 16, 60, 30, 2);
         player.barriers = new List<GameObject> { Box("Barrier", null, 16, 20, 26, 1), Box("Barrier", null, 16, 45, 26, 1) };
 
-        player.redPlayer = Model("RedPlayer", "red");
-        player.bluePlayer = Model("BluePlayer", "blue");
+        player.redPlayer = Model("RedPlayer");
+        player.bluePlayer = Model("BluePlayer");
         player.pistolBullet = Bullet("PistolBullet");
         player.rifleBullet = Bullet("RifleBullet");
         player.shotgunBullet = Bullet("ShotgunBullet");
@@ -133,10 +133,9 @@ public static class Scenes
         player.GunShotSound = new AudioClip { name = "GunShot" };
     }
 
-    static GameObject Model(string name, string team)
+    static GameObject Model(string name)
     {
         var model = Engine.Prefab(Box(name, null, 0, 0, 1, 1));
-        model.tag = team;
         model.AddComponent<SpriteRenderer>();
         model.AddComponent<PlayerModelController>();
         return model;

@@ -45,6 +45,7 @@ public class Bullet : MonoBehaviour
         }
         if (col.gameObject.tag != "map") {
             player.removeBullet(this.key);
+            this.key = null;
             Destroy(this.gameObject);
         }
     }

@@ -161,7 +161,7 @@ namespace Firebase.Database
                             return Task.FromResult(result);
                         }
                     }
-                    catch (IOException e) when (e.HResult == unchecked((int)0x80070020))
+                    catch (IOException e) when (e.GetType() == typeof(IOException))
                     {
                         Thread.Sleep(1);
                     }

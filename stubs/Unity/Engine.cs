@@ -162,16 +162,7 @@ namespace UnityEngine
             }
             if (method != null)
             {
-                Safe(() => {
-                    try
-                    {
-                        method.Invoke(component, args);
-                    }
-                    catch (TargetInvocationException e)
-                    {
-                        throw e.InnerException;
-                    }
-                });
+                Safe(() => method.Invoke(component, BindingFlags.DoNotWrapExceptions, null, args, null));
             }
         }
 
@@ -270,17 +261,38 @@ namespace UnityEngine
             {
                 body.transform.position += (Vector3)(body.velocity * frameTime);
             }
-            var colliders = components.OfType<Collider2D>().Select(collider => (collider, body: collider.GetComponent<Rigidbody2D>()))
-                .Where(pair => pair.body == null || pair.body.simulated).ToList();
-            var now = new HashSet<(Collider2D, Collider2D)>();
-            for (int i = 0; i < colliders.Count; i++)
+            // Boxes are sorted into cells of 4 units, so that only boxes sharing a cell are compared.
+            var cells = new Dictionary<(int, int), List<(Collider2D collider, bool body, Vector3 position)>>();
+            foreach (var collider in components.OfType<Collider2D>())
             {
-                for (int j = i + 1; j < colliders.Count; j++)
+                var body = collider.GetComponent<Rigidbody2D>();
+                if (body == null || body.simulated)
                 {
-                    var (a, b) = (colliders[i], colliders[j]);
-                    if ((a.collider.isTrigger || b.collider.isTrigger) && (a.body != null || b.body != null) && Overlap(a.collider, b.collider))
+                    var box = (collider, body != null, collider.transform.position);
+                    for (int x = Cell(box.position.x - collider.size.x / 2); x <= Cell(box.position.x + collider.size.x / 2); x++)
                     {
-                        now.Add(a.collider.id < b.collider.id ? (a.collider, b.collider) : (b.collider, a.collider));
+                        for (int y = Cell(box.position.y - collider.size.y / 2); y <= Cell(box.position.y + collider.size.y / 2); y++)
+                        {
+                            cells.TryAdd((x, y), new List<(Collider2D, bool, Vector3)>());
+                            cells[(x, y)].Add(box);
+                        }
+                    }
+                }
+            }
+            var now = new HashSet<(Collider2D, Collider2D)>();
+            foreach (var cell in cells.Values)
+            {
+                for (int i = 0; i < cell.Count; i++)
+                {
+                    for (int j = i + 1; j < cell.Count; j++)
+                    {
+                        var (a, b) = (cell[i], cell[j]);
+                        if ((a.collider.isTrigger || b.collider.isTrigger) && (a.body || b.body)
+                            && Math.Abs(a.position.x - b.position.x) * 2 < a.collider.size.x + b.collider.size.x
+                            && Math.Abs(a.position.y - b.position.y) * 2 < a.collider.size.y + b.collider.size.y)
+                        {
+                            now.Add(a.collider.id < b.collider.id ? (a.collider, b.collider) : (b.collider, a.collider));
+                        }
                     }
                 }
             }
@@ -295,11 +307,7 @@ namespace UnityEngine
             touching = now;
         }
 
-        static bool Overlap(Collider2D a, Collider2D b)
-        {
-            Vector3 p = a.transform.position, q = b.transform.position;
-            return Math.Abs(p.x - q.x) * 2 < a.size.x + b.size.x && Math.Abs(p.y - q.y) * 2 < a.size.y + b.size.y;
-        }
+        static int Cell(float coordinate) => (int)Math.Floor(coordinate / 4);
 
         static void Touch((Collider2D a, Collider2D b) pair, string message)
         {
@@ -307,7 +315,7 @@ namespace UnityEngine
             {
                 if (self && other)
                 {
-                    foreach (var component in self.gameObject.components.ToList())
+                    foreach (var component in self.gameObject.components.OfType<MonoBehaviour>().ToList())
                     {
                         Send(component, message, other);
                     }

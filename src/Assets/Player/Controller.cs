@@ -410,7 +410,7 @@ public class Player : MonoBehaviour
 						if(child.Key != this.key)
 						{
 							Vector2 position = JsonUtility.FromJson<Vector2>(child.Child("position").GetRawJsonValue());
-							Quaternion rotation = JsonUtility.FromJson<Quaternion>(child.Child("rotation").GetRawJsonValue());
+							Quaternion rotation = Quaternion.Euler(JsonUtility.FromJson<Vector3>(child.Child("rotation").GetRawJsonValue()));
 							bool dead = bool.Parse(child.Child("dead").GetRawJsonValue());
 							string currentGunPlayer = child.Child("currentGun").GetRawJsonValue().Replace('"', '|');
 							players.Add(child.Key);
@@ -486,7 +486,7 @@ public class Player : MonoBehaviour
 						{
 							Debug.Log("Player");
 							Vector2 position = JsonUtility.FromJson<Vector2>(child.Child("position").GetRawJsonValue());
-							Quaternion rotation = JsonUtility.FromJson<Quaternion>(child.Child("rotation").GetRawJsonValue());
+							Quaternion rotation = Quaternion.Euler(JsonUtility.FromJson<Vector3>(child.Child("rotation").GetRawJsonValue()));
 							string currentGunPlayer = child.Child("currentGun").GetRawJsonValue().Replace('"', '|');
 							bool dead = bool.Parse(child.Child("dead").GetRawJsonValue());
 							Debug.Log(currentGunPlayer);
