@@ -18,10 +18,9 @@ public static class Program
         string line;
         while (!Engine.quit && (line = Console.ReadLine()) != null)
         {
-            var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             try
             {
-                Run(words.FirstOrDefault() ?? "", words.Skip(1).ToArray());
+                Run(line);
             }
             catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
             {
@@ -34,9 +33,11 @@ public static class Program
         }
     }
 
-    static void Run(string command, string[] args)
+    public static void Run(string line)
     {
-        switch (command)
+        var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        string[] args = words.Skip(1).ToArray();
+        switch (words.FirstOrDefault() ?? "")
         {
             case "":
                 break;
@@ -78,14 +79,14 @@ public static class Program
                 Application.Quit();
                 break;
             default:
-                Console.WriteLine("unknown command: " + command);
+                Console.WriteLine("unknown command: " + words[0]);
                 break;
         }
     }
 
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
-    static T Find<T>(string name, int nth = 1)
+    public static T Find<T>(string name, int nth = 1)
     {
         var found = Engine.Objects().Where(gameObject => gameObject.name == name).Select(gameObject => gameObject.GetComponent<T>())
             .Where(component => component != null).Skip(nth - 1).FirstOrDefault();
