@@ -107,11 +107,12 @@ namespace UnityEngine
                 component.started = true;
                 Send(component, "Start");
             }
-            foreach (var component in Components().Where(component => component.started))
+            var components = Components();
+            foreach (var component in components.Where(component => component.started))
             {
                 Send(component, "FixedUpdate");
             }
-            Physics();
+            Physics(components);
             foreach (var component in Components().Where(component => component.started && component.Alive))
             {
                 Send(component, "Update");
@@ -254,9 +255,8 @@ namespace UnityEngine
             routine.at = time + ((routine.wait as WaitForSeconds)?.seconds ?? 0);
         }
 
-        static void Physics()
+        static void Physics(List<Component> components)
         {
-            var components = Components();
             foreach (var body in components.OfType<Rigidbody2D>().Where(body => body.simulated))
             {
                 body.transform.position += (Vector3)(body.velocity * frameTime);
