@@ -178,6 +178,12 @@ public class InGameTests : Game
         var bullet = Object("PistolBullet(Clone)");
         AssertAt(20, 30, bullet.transform.position);
         Assert.Equal(90, bullet.transform.eulerAngles.z, 1);
+        Root.Child("servers/" + ServerKey + "/bullets/X/position").SetRawJsonValueAsync("{\"x\":20,\"y\":32,\"z\":0}");
+        Wait(0.2f);
+        AssertAt(20, 32, Assert.Single(Engine.Objects(), gameObject => gameObject.name == "PistolBullet(Clone)").transform.position);
+        Root.Child("servers/" + ServerKey + "/bullets/X").RemoveValueAsync();
+        Wait(0.1f);
+        Assert.Null(Object("PistolBullet(Clone)"));
     }
 
     [Fact]
@@ -197,14 +203,22 @@ public class NonHostTests : Game
     [Fact]
     public void ShowsThePhaseAndTimeThatTheDatabaseHolds()
     {
-        Root.Child("servers/S").SetRawJsonValueAsync(JsonUtility.ToJson(new EventSystem.Server { name = "Fight", map = "de_devtest", key = "S", time = 30, phase = "fight" }));
+        Root.Child("servers/S").SetRawJsonValueAsync(JsonUtility.ToJson(new EventSystem.Server { name = "Fight", map = "de_devtest", key = "S", time = 10, phase = "buy" }));
         Wait(0.1f);
         Play("click Join");
         Wait(1.5f);
+        Press("b");
+        Assert.NotNull(Object("BuyMenu"));
+        Root.Child("servers/S/phase").SetValueAsync("fight");
+        Root.Child("servers/S/time").SetValueAsync(30);
+        Wait(1.5f);
         Assert.Equal("Fight Phase", Text("RoundPhase"));
         Assert.Equal("30", Text("Time"));
+        Assert.Null(Object("BuyMenu"));
         Press("b");
         Assert.Null(Object("BuyMenu"));
+        Press("mouse0", 0.05f);
+        Assert.Equal("6|35", Text("Ammo"));
     }
 }
 

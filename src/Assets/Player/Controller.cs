@@ -366,6 +366,11 @@ public class Player : MonoBehaviour
 				serverRef.Child("bullets").GetValueAsync().ContinueWithOnMainThread(task => {
 					if (task.IsCompletedSuccessfully) {
 						DataSnapshot snapshot = task.Result;
+						foreach (string bulletKey in otherBullets.Keys.Where(bulletKey => snapshot.Child(bulletKey).GetRawJsonValue() == null).ToList())
+						{
+							Destroy(otherBullets[bulletKey]);
+							otherBullets.Remove(bulletKey);
+						}
 						foreach (DataSnapshot child in snapshot.Children)
 						{
 							if(child.Key != this.key && !this.bulletKeys.Contains(child.Key))
@@ -373,13 +378,18 @@ public class Player : MonoBehaviour
 								Vector3 position = JsonUtility.FromJson<Vector3>(child.Child("position").GetRawJsonValue());
 								Vector3 rotation = JsonUtility.FromJson<Vector3>(child.Child("rotation").GetRawJsonValue());
 								string gun = child.Child("gun").GetRawJsonValue().Replace('"', '|');
-								if(gun == "|pistol|")
+								if(otherBullets.ContainsKey(child.Key))
 								{
-									Instantiate(pistolBullet, position, Quaternion.Euler(rotation));
+									otherBullets[child.Key].transform.position = position;
+									otherBullets[child.Key].transform.rotation = Quaternion.Euler(rotation);
+								}
+								else if(gun == "|pistol|")
+								{
+									otherBullets[child.Key] = Instantiate(pistolBullet, position, Quaternion.Euler(rotation));
 								}
 								else if(gun == "|rifle|")
 								{
-									Instantiate(rifleBullet, position, Quaternion.Euler(rotation));
+									otherBullets[child.Key] = Instantiate(rifleBullet, position, Quaternion.Euler(rotation));
 								}
 							}
 						}
@@ -836,6 +846,8 @@ public class Player : MonoBehaviour
 			{
 				if(this.phase != "buy")
 				{
+					if(this.buyMenu.activeSelf)
+						this.canShoot = true;
 					this.buyMenu.SetActive(false);
 					this.canBuy = false;
 				}
@@ -921,6 +933,7 @@ public class Player : MonoBehaviour
 	void Start()
 	{
 		StopAllCoroutines();
+		cam = Camera.main;
 		for(int i = 0; i < transform.childCount; i++)
 		{
 			var currentChild = transform.GetChild(i).gameObject;
@@ -947,7 +960,6 @@ public class Player : MonoBehaviour
 		Rifle = new Gun("rifle", "primary", 2700, 20.0f, 7f, 4f, 20.0f, 10.0f, 30, 90, 1f, rifleBullet);
 		Shotgun = new Gun("shotgun", "primary", 4500, 10.0f, 3f, 5f, 20.0f, 10.0f, 5, 25, 3f, shotgunBullet);
 		Knife = new Gun("knife", "secondary", 200, 0.0f, 0f, 0f, 0.0f, 0.0f, 0, 0, 0f, pistolBullet);
-		cam = Camera.main;
 		this.addGun(Pistol);
 		this.addGun(Rifle);
 		this.addGun(Shotgun);
@@ -1049,6 +1061,8 @@ public class Player : MonoBehaviour
 	}
 
 	public Dictionary<string, GameObject> otherPlayers = new Dictionary<string, GameObject>();
+
+	private Dictionary<string, GameObject> otherBullets = new Dictionary<string, GameObject>();
 
 	private float updateDelay = 0.033f;
 
