@@ -129,11 +129,11 @@ public class EventSystem : MonoBehaviour
         }, key, true);
     }
 
-    private void Join(Server _server, string pos, bool _host = false) {
+    private void Join(Server _server, string serverKey, bool _host = false) {
         
-        Debug.Log(pos);
+        Debug.Log(serverKey);
         StopAllCoroutines();
-        this.servers.Child(pos).Child("players").Child("red").GetValueAsync().ContinueWithOnMainThread(task => {
+        this.servers.Child(serverKey).Child("players").Child("red").GetValueAsync().ContinueWithOnMainThread(task => {
             if (task.IsCompletedSuccessfully) {                
                 DataSnapshot redPlayersSnap = task.Result;
                 Debug.Log(redPlayersSnap.GetRawJsonValue());
@@ -142,7 +142,7 @@ public class EventSystem : MonoBehaviour
                     Debug.Log(val.GetRawJsonValue());
                     redPlayers.Add(JsonUtility.FromJson<Player>(val.GetRawJsonValue()));
                 }
-                this.servers.Child(pos).Child("players").Child("blue").GetValueAsync().ContinueWithOnMainThread(task2 => {
+                this.servers.Child(serverKey).Child("players").Child("blue").GetValueAsync().ContinueWithOnMainThread(task2 => {
                     if (task2.IsCompletedSuccessfully) {                        
                         DataSnapshot bluePlayersSnap = task2.Result;
                         Debug.Log(bluePlayersSnap.GetRawJsonValue());
@@ -153,7 +153,7 @@ public class EventSystem : MonoBehaviour
                         }
                         this.redTeamPlayers = redPlayers.Count;
                         this.blueTeamPlayers = bluePlayers.Count;
-                        this.key = this.servers.Child(pos).Push().Key;                            
+                        this.key = this.servers.Child(serverKey).Push().Key;                            
                         this.inGame = true;
                         if (this.redTeamPlayers > this.blueTeamPlayers) {
                             var position = new Dictionary<string, float>();
@@ -163,7 +163,7 @@ public class EventSystem : MonoBehaviour
                                 name = "Player", 
                                 position = new Vector2(0,0),                                
                             }));
-                            this.servers.Child(pos).Child("players").Child("blue").Child(this.key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player() {
+                            this.servers.Child(serverKey).Child("players").Child("blue").Child(this.key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player() {
                                 name = "Player", 
                                 position = new Vector2(0,0), 
                                 health = 100,   
@@ -180,7 +180,7 @@ public class EventSystem : MonoBehaviour
                                 name = "Player", 
                                 position = new Vector2(0,0)
                             }));
-                            this.servers.Child(pos).Child("players").Child("red").Child(this.key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player() {
+                            this.servers.Child(serverKey).Child("players").Child("red").Child(this.key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player() {
                                 name = "Player", 
                                 position = new Vector2(0,0), 
                                 health = 100, 
@@ -207,12 +207,12 @@ public class EventSystem : MonoBehaviour
                                     this.player.GetComponent<global::Player>().map = _server.map;
                                     this.player.GetComponent<global::Player>().team = this.team;
                                     this.player.GetComponent<global::Player>().key = this.key;
-                                    this.player.GetComponent<global::Player>().serverRef = this.servers.Child(pos);
-                                    this.player.GetComponent<global::Player>().playerRef = this.servers.Child(pos).Child("players").Child(this.team).Child(this.key);
-                                    this.player.GetComponent<global::Player>().bluePlayersRef = this.servers.Child(pos).Child("players").Child("blue");
-                                    this.player.GetComponent<global::Player>().redPlayersRef = this.servers.Child(pos).Child("players").Child("red");
+                                    this.player.GetComponent<global::Player>().serverRef = this.servers.Child(serverKey);
+                                    this.player.GetComponent<global::Player>().playerRef = this.servers.Child(serverKey).Child("players").Child(this.team).Child(this.key);
+                                    this.player.GetComponent<global::Player>().bluePlayersRef = this.servers.Child(serverKey).Child("players").Child("blue");
+                                    this.player.GetComponent<global::Player>().redPlayersRef = this.servers.Child(serverKey).Child("players").Child("red");
                                     this.player.GetComponent<global::Player>().host = _host;                                     
-                                    this.playerRef = this.servers.Child(pos).Child("players").Child(this.team).Child(this.key);
+                                    this.playerRef = this.servers.Child(serverKey).Child("players").Child(this.team).Child(this.key);
                                     this.player.GetComponent<global::Player>().API_ROUTE = this.API_ENDPOINT;
                                     var popup = Instantiate(this.controlsPopup);                                    
                                     popup.transform.SetParent(GameObject.Find("Canvas").transform, false);
@@ -223,10 +223,10 @@ public class EventSystem : MonoBehaviour
                             };
                         } catch(System.Exception e) {
                             if (this.team == "blue") {
-                            this.servers.Child(pos).Child("players").Child("blue").Child(this.key).SetRawJsonValueAsync("{}");
+                            this.servers.Child(serverKey).Child("players").Child("blue").Child(this.key).SetRawJsonValueAsync("{}");
                             }
                             if (this.team == "red") {
-                            this.servers.Child(pos).Child("players").Child("red").Child(this.key).SetRawJsonValueAsync("{}");
+                            this.servers.Child(serverKey).Child("players").Child("red").Child(this.key).SetRawJsonValueAsync("{}");
                             }
                             this.LoadServers();
                         }   

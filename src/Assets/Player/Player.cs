@@ -650,14 +650,14 @@ public class Player : MonoBehaviour
 		else
 		{
 			string isDeadString = www.GetResponseHeader("dead");
-			string serverName = www.GetResponseHeader("playerName");
+			string playerName = www.GetResponseHeader("playerName");
 			Debug.Log(isDeadString);
 			bool isDead = isDeadString == "true" ? true : false;
 			if(isDead)
 			{
 				otherPlayer.SetActive(false);
 				this.cash += 1000;
-				StartCoroutine(this.setKillBanner(serverName, 5.0f));
+				StartCoroutine(this.setKillBanner(playerName, 5.0f));
 			}
 		}
 
