@@ -156,9 +156,6 @@ public class EventSystem : MonoBehaviour
                         this.key = this.servers.Child(serverKey).Push().Key;                            
                         this.inGame = true;
                         if (this.redTeamPlayers > this.blueTeamPlayers) {
-                            var position = new Dictionary<string, float>();
-                            position["x"] = 0;
-                            position["y"] = 0;
                             Debug.Log(JsonUtility.ToJson(new Player() {
                                 name = "Player", 
                                 position = new Vector2(0,0),                                
@@ -173,9 +170,6 @@ public class EventSystem : MonoBehaviour
                             })); 
                             this.team = "blue";
                         } else {
-                            var position = new Dictionary<string, float>();
-                            position["x"] = 0;
-                            position["y"] = 0;
                             Debug.Log(JsonUtility.ToJson(new Player() {
                                 name = "Player", 
                                 position = new Vector2(0,0)
@@ -245,7 +239,6 @@ public class EventSystem : MonoBehaviour
             }
             else if (task.IsCompleted) {
                 var snapshot = task.Result;
-                var i = 0;
                 foreach(Transform child in this.serverScrollViewContent.transform) {
                     Destroy(child.gameObject);
                 }
@@ -261,7 +254,6 @@ public class EventSystem : MonoBehaviour
                             obj.GetComponent<Button>().onClick.AddListener(() => this.Join(serverData, serverData.key));
                         }
                     }
-                    i++;
                     Debug.Log("Done getting servers");
                     temp.transform.SetParent(this.serverScrollViewContent.transform, false);
                     temp.transform.localScale = new Vector3(1f, 1f, 1f);
